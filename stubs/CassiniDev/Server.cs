@@ -139,9 +139,10 @@ namespace CassiniDev
             }
             foreach (string name in DefaultDocuments)
             {
-                if (File.Exists(Path.Combine(path, name)))
+                string document = Path.Combine(path, name);
+                if (File.Exists(document))
                 {
-                    SendFile(stream, Path.Combine(path, name));
+                    SendFile(stream, document);
                     return;
                 }
             }
@@ -155,10 +156,11 @@ namespace CassiniDev
             StringBuilder html = new StringBuilder("<html><body><h1>" + HttpUtility.HtmlEncode(folderUrl) + "</h1>\r\n");
             foreach (string entry in Directory.GetFileSystemEntries(path))
             {
-                string name = Path.GetFileName(entry) + (Directory.Exists(entry) ? "/" : "");
-                string href = folderUrl + Uri.EscapeDataString(name.TrimEnd('/')) + (name.EndsWith("/") ? "/" : "");
+                string name = Path.GetFileName(entry);
+                string slash = Directory.Exists(entry) ? "/" : "";
+                string href = folderUrl + Uri.EscapeDataString(name) + slash;
                 html.Append("<a href=\"" + HttpUtility.HtmlAttributeEncode(href) + "\">"
-                            + HttpUtility.HtmlEncode(name) + "</a><br>\r\n");
+                            + HttpUtility.HtmlEncode(name + slash) + "</a><br>\r\n");
             }
             html.Append("</body></html>");
             Send(stream, 200, "OK", "Content-Type: text/html; charset=utf-8\r\n", Encoding.UTF8.GetBytes(html.ToString()));
