@@ -117,17 +117,32 @@ namespace DotLiteServer2
         }
 
         // 启动服务器
-        private void ServiceStart()
+        private bool ServiceStart()
         {
-            int port = Int32.Parse(this.Port.Text);
+            int port;
+            if (!Int32.TryParse(this.Port.Text, out port))
+            {
+                this.textLog.AppendText("端口无效: " + this.Port.Text + "\r\n");
+                this.textLog.ScrollToEnd();
+                return false;
+            }
             string rootpath = this.Rootpath.Text;
-            this.server = new Server(Int32.Parse(this.Port.Text),
+            this.server = new Server(port,
                                     "/",
                                    rootpath,
                                     IPAddress.Parse("0.0.0.0"),
                                     "",
                                     0, false, false);
-            this.server.Start();
+            try
+            {
+                this.server.Start();
+            }
+            catch (Exception ex)
+            {
+                this.textLog.AppendText("服务器启动失败: " + ex.Message + "\r\n");
+                this.textLog.ScrollToEnd();
+                return false;
+            }
 
             this.textLog.AppendText("服务器运行中...\r\n");
             this.textLog.AppendText(server.PhysicalPath + "\r\n");
@@ -147,6 +162,7 @@ namespace DotLiteServer2
 
             notifyIcon.ContextMenu.MenuItems[0].Enabled = false;
             notifyIcon.ContextMenu.MenuItems[1].Enabled = true;   
+            return true;
         }
 
         // 停止服务器
@@ -191,7 +207,7 @@ namespace DotLiteServer2
         private void button4_Click(object sender, RoutedEventArgs e)
         {
             ServiceStop();
-            ServiceStart();
+            if (!ServiceStart()) return;
             this.textLog.AppendText("服务器已重启...\r\n");
             this.textLog.ScrollToEnd();
         }

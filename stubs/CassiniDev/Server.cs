@@ -18,7 +18,7 @@ namespace CassiniDev
         private readonly string virtualPath;
         private readonly IPAddress ipAddress;
         private readonly bool disableDirectoryListing;
-        private readonly string root;
+        private string root;
         private TcpListener listener;
 
         public event EventHandler<RequestEventArgs> RequestComplete;
@@ -30,8 +30,7 @@ namespace CassiniDev
             this.virtualPath = virtualPath.TrimEnd('/') + "/";
             this.ipAddress = ipAddress;
             this.disableDirectoryListing = disableDirectoryListing;
-            PhysicalPath = Path.GetFullPath(physicalPath);
-            root = PhysicalPath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            PhysicalPath = physicalPath;
         }
 
         public string PhysicalPath { get; private set; }
@@ -41,9 +40,11 @@ namespace CassiniDev
             get { return "http://localhost:" + port + virtualPath; }
         }
 
-        // Listens on ipAddress:port; a port in use throws here.
+        // Resolves the root folder and listens on ipAddress:port; a bad root or a port in use throws here.
         public void Start()
         {
+            PhysicalPath = Path.GetFullPath(PhysicalPath);
+            root = PhysicalPath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             TcpListener listening = new TcpListener(ipAddress, port);
             listening.Start();
             listener = listening;
