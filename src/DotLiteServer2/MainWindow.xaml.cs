@@ -130,7 +130,7 @@ namespace DotLiteServer2
             this.server = new Server(port,
                                     "/",
                                    rootpath,
-                                    IPAddress.Parse("0.0.0.0"),
+                                    IPAddress.Any,
                                     "",
                                     0, false, false);
             try
