@@ -126,10 +126,9 @@ namespace DotLiteServer2
                 this.textLog.ScrollToEnd();
                 return false;
             }
-            string rootpath = this.Rootpath.Text;
             this.server = new Server(port,
                                     "/",
-                                   rootpath,
+                                   this.Rootpath.Text,
                                     IPAddress.Any,
                                     "",
                                     0, false, false);
